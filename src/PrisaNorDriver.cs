@@ -59,7 +59,7 @@ public class PrisaNorDriver : MonoBehaviour
     {
         float g = Mathf.Clamp01(Burn);
         // _lastApplied starts at -1, so the first non-forced call always applies.
-        if (!force && Mathf.Approximately(g, _lastApplied)) return;
+        if (!force && g == _lastApplied) return;
         _lastApplied = g;
 
         // The list is filled once. Because it is then non-empty, renderers added under this root
