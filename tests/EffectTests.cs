@@ -95,4 +95,87 @@ public class EffectTests : Scene
         Assert.True(seen[0].Max() - seen[0].Min() > 0.1f);
         Assert.Contains(Enumerable.Range(0, 60), f => System.Math.Abs(seen[0][f] - seen[1][f]) > 0.1f);
     }
+
+    [Fact]
+    public void SpawnDurationRuntime_StopsEmittingAfterDelayPlusDuration()
+    {
+        ParticleSystem[] systems = new ParticleSystem[2];
+        for (int i = 0; i < 2; i++)
+        {
+            GameObject go = Build("Sparks" + i);
+            systems[i] = go.AddComponent<ParticleSystem>();
+            var timer = go.AddComponent<SpawnDurationRuntime>();
+            timer.Delay = 0.5f;
+            timer.Duration = i;
+            go.SetActive(true);
+        }
+        Run(1.5f - Frame);
+        Assert.True(systems[1].isEmitting);
+        Host.Step(Frame);
+        Assert.False(systems[1].isEmitting);
+        Run(5f);
+        Assert.True(systems[0].isEmitting);
+    }
+
+    static readonly int Erosion = Shader.PropertyToID("_ErosionValue");
+
+    static float ErosionOf(Renderer r)
+    {
+        MaterialPropertyBlock block = new MaterialPropertyBlock();
+        r.GetPropertyBlock(block);
+        return block.GetFloat(Erosion);
+    }
+
+    static PrisaNorDriver Burnable(out Renderer[] renderers)
+    {
+        GameObject go = Build("Body");
+        for (int i = 0; i < 2; i++) Build("Part" + i, go.transform).AddComponent<MeshRenderer>();
+        renderers = go.transform.GetComponentsInChildren<Renderer>(true);
+        PrisaNorDriver driver = go.AddComponent<PrisaNorDriver>();
+        go.SetActive(true);
+        return driver;
+    }
+
+    [Fact]
+    public void PrisaNorDriver_BurnsAwayOverTheGivenTimeAndHides()
+    {
+        PrisaNorDriver driver = Burnable(out Renderer[] renderers);
+        driver.BurnOver(1f);
+        Run(0.5f);
+        Assert.Equal(0.5f, ErosionOf(renderers[1]), 2);
+        Assert.True(renderers[1].enabled);
+        Run(0.55f);
+        Assert.Equal(1f, driver.Burn);
+        Assert.All(renderers, r => Assert.False(r.enabled));
+        Assert.All(renderers, r => Assert.Equal(0f, ErosionOf(r)));
+    }
+
+    [Fact]
+    public void PrisaNorDriver_RestoreInstantBurnEditModeAndOtherProperties()
+    {
+        PrisaNorDriver driver = Burnable(out Renderer[] renderers);
+        int tint = Shader.PropertyToID("_Tint");
+        MaterialPropertyBlock own = new MaterialPropertyBlock();
+        own.SetFloat(tint, 5f);
+        renderers[0].SetPropertyBlock(own);
+        driver.BurnOver(0f);
+        Host.Step(Frame);
+        Assert.All(renderers, r => Assert.False(r.enabled));
+        driver.Restore();
+        Assert.Equal(0f, driver.Burn);
+        Assert.All(renderers, r => Assert.True(r.enabled));
+        Assert.Equal(1f, ErosionOf(renderers[0]));
+        renderers[0].GetPropertyBlock(own);
+        Assert.Equal(5f, own.GetFloat(tint));
+
+        Application.isPlaying = false;
+        driver.BurnOver(1f);
+        driver.Burn = 0.3f;
+        Run(0.5f);
+        Assert.Equal(0.3f, driver.Burn);
+        Assert.Equal(0.7f, ErosionOf(renderers[1]), 4);
+        driver.Burn = 0.6f;
+        driver.gameObject.SendMessage("OnValidate");
+        Assert.Equal(0.4f, ErosionOf(renderers[1]), 4);
+    }
 }
