@@ -59,6 +59,7 @@ namespace GarlaTro.Shotgun.Burgess
         {
             base.Awake();
             m_weapon = GetComponentInParent<FoldingShotgun>();
+            RB = GetComponent<Rigidbody>();
         }
 
         public override void BeginInteraction(FVRViveHand hand)
