@@ -224,7 +224,7 @@ namespace UnityEngine
     {
         public static float time => (float)Host.s_time;
         public static float deltaTime { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedDeltaTime { get; } = 0.02f;
     }
 
     public static class Application
