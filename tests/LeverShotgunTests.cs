@@ -178,7 +178,7 @@ public class LeverShotgunTests : Scene
         FVRViveHand finger = Hand("Finger");
         Grab(lifter, finger);
         Pull(finger, 1f);
-        foreach (float distance in new[] { 0.045f, 0.03f, 0.045f })
+        foreach (float distance in new[] { 0.01f, 0.025f, 0.01f })
         {
             finger.Input.Pos = lifter.transform.position - lifter.transform.up * distance;
             Host.Step(Frame);
@@ -186,7 +186,7 @@ public class LeverShotgunTests : Scene
         Assert.Equal(LeverShotgun.LifterState.Up, lifter.GetLifterState());
         Assert.Equal(0.571f, lifter.GetLifterLerp(), 2);
         Assert.Equal(3, gun.Magazine.m_numRounds);
-        finger.Input.Pos = lifter.transform.position - lifter.transform.up * 0.02f;
+        finger.Input.Pos = lifter.transform.position - lifter.transform.up * 0.035f;
         Host.Step(Frame);
         Assert.Equal(LeverShotgun.LifterState.Down, lifter.GetLifterState());
         Assert.Contains(FirearmAudioEventType.TopCoverDown, gun.AudioEvents);

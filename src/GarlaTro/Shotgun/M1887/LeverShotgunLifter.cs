@@ -55,7 +55,7 @@ namespace GarlaTro.Shotgun.M1887 {
                 Vector3 p1 = hand.Input.Pos;
                 Vector3 p2 = GetClosestValidPoint(transform.position - transform.up * HandUpDistance,
                     transform.position - transform.up * HandDownDistance, p1);
-                float t = Mathf.InverseLerp(HandUpDistance, HandDownDistance, Vector3.Distance(p2, transform.position));
+                float t = Mathf.InverseLerp(HandDownDistance, HandUpDistance, Vector3.Distance(p2, transform.position));
 
                 // Only proceed if the new lifter lerp is lower than the current one
                 if (t < m_lifterLerp)
