@@ -99,7 +99,7 @@ public class CustomWaggleJoint : MonoBehaviour
         particlePos = ProjectOnHinge(newParticlePos, hingePivot, rotationAxisGlobal, EffectiveWaggleDir, distanceLimit, effectiveAngleMin, effectiveAngleMax);
 		// Velocity comes from the constrained move, so motion blocked by the radius or the angle
 		// limits is discarded instead of building up.
-		particleVel = (particlePos - lastPos) / deltaTime;
+		particleVel = deltaTime > 0f ? (particlePos - lastPos) / deltaTime : particleVel;
 		
 		if (hingeGraphic != null)
 		{

@@ -36,7 +36,7 @@ void FixedUpdate()
 
 
         // --- Inject motion from movement ---
-        Vector3 motionInfluence = (frameDelta * 10f) / dt; // convert to angular velocity estimate
+        Vector3 motionInfluence = Vector3.Cross(pendulumDirection.normalized, -frameDelta * 10f / dt); // swing opposite to the motion
         angularVelocity += (gravityAccel + motionInfluence) * dt;
 
         // --- Apply damping ---

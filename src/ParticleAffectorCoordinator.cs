@@ -160,6 +160,14 @@ public class ParticleAffectorCoordinator : MonoBehaviour {
 
         float dt = Mathf.Max(Time.deltaTime, 0.0001f);
 
+        // The beam's points, and its line, follow their transforms.
+        if (HasBeam) {
+            beamSourceWorld = (Beam.SourceTransform != null ? Beam.SourceTransform.position : transform.position) + Beam.SourceOffset;
+            beamDestWorld = (Beam.DestTransform != null ? Beam.DestTransform.position : transform.position) + Beam.DestOffset;
+            LineRenderer lr = Beam.HasLine ? GetComponent<LineRenderer>() : null;
+            if (lr != null) { lr.SetPosition(0, beamSourceWorld); lr.SetPosition(1, beamDestWorld); }
+        }
+
         // Emitter position and rotation change since last frame, applied to already-alive particles below.
         Vector3 emitterPos = Vector3.zero;
         Quaternion emitterRotDelta = Quaternion.identity;

@@ -11,9 +11,9 @@ public class PlayRandomSoundOnSpawn : MonoBehaviour {
     public float minPitch = 0.9f;
     public float maxPitch = 1.1f;
 
-    void Start() {
+    void OnEnable() {
         if (spawnSounds.Length > 0) {
-            audioSource = gameObject.AddComponent<AudioSource>();
+            if (audioSource == null) audioSource = gameObject.AddComponent<AudioSource>();
             audioSource.playOnAwake = false;
             audioSource.spatialBlend = 1.0f;
             audioSource.volume = volume;
@@ -29,7 +29,7 @@ public class RandomSpinOnSpawn : MonoBehaviour {
     public float spinForce = 0.5f;
     public Vector3 torqueAxis = new Vector3(1, 0, 0);
 
-    void Start() {
+    void OnEnable() {
         rb = GetComponent<Rigidbody>();
         if (rb != null) {
             transform.rotation = Quaternion.Euler(0f, Random.Range(0f, 360f), 0f);

@@ -73,6 +73,7 @@ public class MotionTests : Scene
             lace.position += new Vector3(0.01f * (i < 30 ? 1 : -1), 0f, 0f);
             Host.Step(0.02f);
             widest = Mathf.Max(widest, Vector3.Angle(Vector3.down, -lace.up));
+            if (i == 5) Assert.True(lace.up.x > 0.01f && Mathf.Abs(lace.up.z) < 0.001f);
         }
         Assert.InRange(widest, 44f, 45.01f);
     }
@@ -107,6 +108,10 @@ public class MotionTests : Scene
         Assert.Equal(new Vector3(0.25f, 0f, 0f), body.angularVelocity);
         Assert.Equal(Vector3.up, shell.transform.up);
         Assert.NotEqual(Vector3.forward, shell.transform.forward);
+        shell.SetActive(false);
+        shell.SetActive(true);
+        Host.Step(Frame);
+        Assert.Equal(new Vector3(0.5f, 0f, 0f), body.angularVelocity);
 
         GameObject bare = Build("Bare");
         bare.AddComponent<RandomSpinOnSpawn>();

@@ -35,12 +35,14 @@ public class ParticleTests : Scene
     [Fact]
     public void ParticleAffectorCoordinator_SpreadsNewParticlesEvenlyOnTheBeam()
     {
-        Coordinator(c => { c.HasBeam = true; c.Beam.DestOffset = new Vector3(0f, 0f, 1f); });
+        ParticleAffectorCoordinator beam = Coordinator(c => { c.HasBeam = true; c.Beam.DestOffset = new Vector3(0f, 0f, 1f); });
         ps.Emit(3);
         Host.Step(Frame);
         ps.Emit(1);
         Host.Step(Frame);
-        Assert.Equal(new[] { 0f, 0.5f, 1f, 0.5f }, Particles().Select(p => p.position.z));
+        beam.transform.position = new Vector3(0f, 0f, 2f);
+        Assert.Equal(2.5f, EmitOne().position.z);
+        Assert.Equal(new[] { 0f, 0.5f, 1f, 0.5f, 2.5f }, Particles().Select(p => p.position.z));
     }
 
     [Fact]
@@ -137,6 +139,7 @@ public class ParticleTests : Scene
         dest.transform.position = new Vector3(0f, 2f, 0f);
         GameObject go = Build("Beam");
         go.AddComponent<ParticleSystemRenderer>().sharedMaterial = material;
+        go.AddComponent<ParticleSystem>();
         var beam = go.AddComponent<ParticleAffectorCoordinator>();
         beam.HasBeam = true;
         beam.Beam = new ParticleAffectorCoordinator.BeamConfig { DestTransform = dest.transform, SourceOffset = Vector3.right, HasLine = true };
@@ -146,6 +149,9 @@ public class ParticleTests : Scene
         Assert.True(line.useWorldSpace);
         Assert.Equal(2, line.positionCount);
         Assert.Equal(Vector3.right, line.Positions[0]);
+        Assert.Equal(dest.transform.position, line.Positions[1]);
+        dest.transform.position = new Vector3(0f, 3f, 0f);
+        Host.Step(Frame);
         Assert.Equal(dest.transform.position, line.Positions[1]);
     }
 }

@@ -93,6 +93,11 @@ public class SoundTests : Scene
         Assert.Contains(played.clip, clips);
         Assert.Equal(0.6f, played.volume);
         Assert.InRange(played.pitch, 0.9f, 1.1f);
+        shot.SetActive(false);
+        shot.SetActive(true);
+        Run(0.5f);
+        Assert.Equal(2, source.Played.Count);
+        Assert.Same(source, shot.GetComponent<AudioSource>());
 
         GameObject silent = Build("Silent");
         silent.AddComponent<PlayRandomSoundOnSpawn>().spawnSounds = new AudioClip[0];
