@@ -384,12 +384,12 @@ namespace GarlaTro.Shotgun.M1887
 
             if (!IsAltHeld && ForeGrip.m_hand != null)
             {
-                if (ForeGrip.m_hand.Input.TriggerPressed && ForeGrip.m_hasTriggeredUpSinceBegin && FistVR.GM.Options.ControlOptions.LongGunSnipingAssist != FistVR.ControlOptions.LongGunSnipingAssistMode.On)
+                if (ForeGrip.m_hand.Input.TriggerPressed && ForeGrip.m_hasTriggeredUpSinceBegin && GM.Options.ControlOptions.LongGunSnipingAssist != ControlOptions.LongGunSnipingAssistMode.On)
                 {
                     isPrimaryTriggerPressed = true;
                 }
                 m_isLeverReleasePressed = true;
-                curDistanceBetweenGrips = Vector3.Distance(m_hand.PalmTransform.position, this.AltGrip.m_hand.PalmTransform.position);
+                curDistanceBetweenGrips = Vector3.Distance(m_hand.PalmTransform.position, AltGrip.m_hand.PalmTransform.position);
                 if (lastDistanceBetweenGrips < 0)
                 {
                     lastDistanceBetweenGrips = curDistanceBetweenGrips;
@@ -400,7 +400,7 @@ namespace GarlaTro.Shotgun.M1887
                 lastDistanceBetweenGrips = -1f;
             }
 
-            bool cockIsPressed = ((!IsAltHeld) ? isTouchPressed : false);
+            bool cockIsPressed = !IsAltHeld && isTouchPressed;
 
             m_isSpinning = false;
             if (cockIsPressed && CanSpin)
@@ -440,7 +440,7 @@ namespace GarlaTro.Shotgun.M1887
             {
                 if (useLinearRacking)
                 {
-                    curDistanceBetweenGrips = Vector3.Distance(m_hand.PalmTransform.position, this.AltGrip.m_hand.PalmTransform.position);
+                    curDistanceBetweenGrips = Vector3.Distance(m_hand.PalmTransform.position, AltGrip.m_hand.PalmTransform.position);
                     Vector3 relative = m_hand.Input.VelLinearWorld - AltGrip.m_hand.Input.VelLinearWorld;
 
                     float range = relative.magnitude * Time.deltaTime * 2f;
@@ -483,7 +483,7 @@ namespace GarlaTro.Shotgun.M1887
                 float limiter = retoggleSensitivity * 120f;
                 float spinPoseRange = Mathf.Repeat(Mathf.Abs(xSpinRot), 360f);
                 limiter = Mathf.Clamp(limiter, 0f, spinPoseRange * 0.5f);
-                m_tarLeverRot = Mathf.Clamp(0f - limiter, LeverAngleRange.x, LeverAngleRange.y);
+                m_tarLeverRot = Mathf.Clamp(-limiter, LeverAngleRange.x, LeverAngleRange.y);
                 PoseSpinHolder.localPosition = m_baseSpinPosition;
             }
 
@@ -565,7 +565,7 @@ namespace GarlaTro.Shotgun.M1887
                 if (!m_isActionMovingForward && Chamber.IsFull)
                 {
                     m_hand.Buzz(m_hand.Buzzer.Buzz_OnHoverInteractive);
-                    m_ejectedRound = Chamber.EjectRound(ReceiverEjectionPoint.position, base.transform.right * EjectionDir.x + base.transform.up * EjectionDir.y + base.transform.forward * EjectionDir.z, base.transform.right * EjectionSpin.x + base.transform.up * EjectionSpin.y + base.transform.forward * EjectionSpin.z, this.ReceiverEjectionPoint.position, this.ReceiverEjectionPoint.rotation, false);
+                    m_ejectedRound = Chamber.EjectRound(ReceiverEjectionPoint.position, transform.right * EjectionDir.x + transform.up * EjectionDir.y + transform.forward * EjectionDir.z, transform.right * EjectionSpin.x + transform.up * EjectionSpin.y + transform.forward * EjectionSpin.z, ReceiverEjectionPoint.position, ReceiverEjectionPoint.rotation, false);
                     PlayAudioEvent(FirearmAudioEventType.HandleForward);
                 }
                 else {
@@ -749,9 +749,9 @@ namespace GarlaTro.Shotgun.M1887
         {
         }
 
-        public override List<FistVR.FireArmRoundClass> GetChamberRoundList()
+        public override List<FireArmRoundClass> GetChamberRoundList()
         {
-            List<FistVR.FireArmRoundClass> list = new List<FistVR.FireArmRoundClass>();
+            List<FireArmRoundClass> list = new List<FireArmRoundClass>();
             if (Chamber.IsFull && !Chamber.IsSpent)
             {
                 list.Add(Chamber.GetRound().RoundClass);
@@ -764,7 +764,7 @@ namespace GarlaTro.Shotgun.M1887
             return list.Count > 0 ? list : null;
         }
 
-        public override void SetLoadedChambers(System.Collections.Generic.List<FistVR.FireArmRoundClass> rounds)
+        public override void SetLoadedChambers(List<FireArmRoundClass> rounds)
         {
             if (rounds.Count > 0)
             {
