@@ -52,10 +52,10 @@ namespace GarlaTro.Shotgun.M1887 {
             if (hand.Input.TriggerFloat > 0.5f)
             {
                 m_isBeingHeld = true;
-                Vector3 p1 = hand.Input.Pos;
-                Vector3 p2 = GetClosestValidPoint(transform.position - transform.up * HandUpDistance,
-                    transform.position - transform.up * HandDownDistance, p1);
-                float t = Mathf.InverseLerp(HandDownDistance, HandUpDistance, Vector3.Distance(p2, transform.position));
+                Vector3 handPos = hand.Input.Pos;
+                Vector3 handOnTravel = GetClosestValidPoint(transform.position - transform.up * HandUpDistance,
+                    transform.position - transform.up * HandDownDistance, handPos);
+                float t = Mathf.InverseLerp(HandDownDistance, HandUpDistance, Vector3.Distance(handOnTravel, transform.position));
 
                 // Only proceed if the new lifter lerp is lower than the current one
                 if (t < m_lifterLerp)
