@@ -53,7 +53,7 @@ namespace GarlaTro.Shotgun
         public float maxBounceFactor = 0.6f;
 
         // Internal state: computed from handle progress.
-        private float customProgress = 1.0f;
+        private float pumpProgress = 1.0f;
         private enum PumpState { Forward, Rearward, SpringUp, AtRear, ForwardMotion }
         private PumpState currentState = PumpState.Forward;
 
@@ -118,7 +118,7 @@ namespace GarlaTro.Shotgun
 
             if (pumpHandle != null)
             {
-                customProgress = pumpHandle.GetBoltLerpBetweenRearAndFore();
+                pumpProgress = pumpHandle.GetBoltLerpBetweenRearAndFore();
             }
 
             base.Start();
@@ -131,7 +131,7 @@ namespace GarlaTro.Shotgun
                 return;
             }
 
-            customProgress = Mathf.Clamp01(pumpHandle.GetBoltLerpBetweenRearAndFore());
+            pumpProgress = Mathf.Clamp01(pumpHandle.GetBoltLerpBetweenRearAndFore());
             MeasurePumpSpeed();
 
             // Reset toggle angle at start of each update; will be overridden based on state and phase
@@ -143,28 +143,28 @@ namespace GarlaTro.Shotgun
                     angle = ToggleResetAngle;
                     isToggleLinkDown = false;
 
-                    if (customProgress < FullyForwardThreshold)
+                    if (pumpProgress < FullyForwardThreshold)
                     {
                         currentState = PumpState.Rearward;
                     }
                     break;
 
                 case PumpState.Rearward:
-                    if (customProgress >= ToggleDropThreshold)
+                    if (pumpProgress >= ToggleDropThreshold)
                     {
-                        angle = Mathf.Lerp(ToggleResetAngle, ToggleDownAngle, (1f - customProgress) / (1f - ToggleDropThreshold));
+                        angle = Mathf.Lerp(ToggleResetAngle, ToggleDownAngle, (1f - pumpProgress) / (1f - ToggleDropThreshold));
                     }
                     else
                     {
                         angle = ToggleDownAngle;
                     }
 
-                    if (customProgress < ToggleDropThreshold)
+                    if (pumpProgress < ToggleDropThreshold)
                     {
                         isToggleLinkDown = true;
                     }
 
-                    if (customProgress <= FullyRearThreshold)
+                    if (pumpProgress <= FullyRearThreshold)
                     {
                         springBounceFactor = Random.Range(minBounceFactor, maxBounceFactor);
 
@@ -180,7 +180,7 @@ namespace GarlaTro.Shotgun
                         BoltEvent_ExtractRoundFromMag();
                         BoltEvent_EjectRound();
                     }
-                    else if (customProgress >= FullyForwardThreshold)
+                    else if (pumpProgress >= FullyForwardThreshold)
                     {
                         currentState = PumpState.Forward;
                         angle = ToggleResetAngle;
@@ -214,19 +214,19 @@ namespace GarlaTro.Shotgun
                 case PumpState.AtRear:
                     angle = ToggleEjectAngle;
 
-                    if (1f - customProgress <= ClipRotationEndProgress + 0.12f)
+                    if (1f - pumpProgress <= ClipRotationEndProgress + 0.12f)
                     {
-                        forwardStartProgress = customProgress;
+                        forwardStartProgress = pumpProgress;
                         currentState = PumpState.ForwardMotion;
                     }
                     break;
 
                 case PumpState.ForwardMotion:
                     float fwdRange = FullyForwardThreshold - forwardStartProgress;
-                    float t = (fwdRange > 0f) ? Mathf.Clamp01((customProgress - forwardStartProgress) / fwdRange) : 1f;
+                    float t = (fwdRange > 0f) ? Mathf.Clamp01((pumpProgress - forwardStartProgress) / fwdRange) : 1f;
                     angle = Mathf.Lerp(ToggleEjectAngle, ToggleResetAngle, t);
 
-                    if (customProgress >= FullyForwardThreshold)
+                    if (pumpProgress >= FullyForwardThreshold)
                     {
                         currentState = PumpState.Forward;
                         angle = ToggleResetAngle;
@@ -249,7 +249,7 @@ namespace GarlaTro.Shotgun
             // How far the shell has travelled from chambered to eject point.
             UpdateShellLift();
 
-            float progress = 1f - customProgress;
+            float progress = 1f - pumpProgress;
             if (ClipToRotate != null)
             {
                 float zAngle = 0f;
@@ -286,13 +286,13 @@ namespace GarlaTro.Shotgun
             if (dt <= 0f || parentShotgun == null
                 || pumpHandle.Point_Bolt_Forward == null || pumpHandle.Point_Bolt_Rear == null)
             {
-                lastPumpProgress = customProgress;
+                lastPumpProgress = pumpProgress;
                 return;
             }
 
             float travel = Vector3.Distance(pumpHandle.Point_Bolt_Forward.position, pumpHandle.Point_Bolt_Rear.position);
-            float rawSpeed = ((lastPumpProgress - customProgress) / dt) * travel; // +rearward
-            lastPumpProgress = customProgress;
+            float rawSpeed = ((lastPumpProgress - pumpProgress) / dt) * travel; // +rearward
+            lastPumpProgress = pumpProgress;
 
             FVRViveHand pumpHand = GetPumpingHand();
             if (pumpHand != null)
@@ -326,14 +326,14 @@ namespace GarlaTro.Shotgun
                 if (parentShotgun == null || parentShotgun.Chamber == null
                     || !parentShotgun.Chamber.IsFull
                     || currentState == PumpState.Forward
-                    || customProgress >= ToggleDropThreshold)
+                    || pumpProgress >= ToggleDropThreshold)
                 {
                     shellHeldOut = false;
                 }
             }
 
             float span = ToggleDropThreshold - FullyRearThreshold;
-            float loaded = (span > 1e-4f) ? Mathf.Clamp01((ToggleDropThreshold - customProgress) / span) : 1f;
+            float loaded = (span > 1e-4f) ? Mathf.Clamp01((ToggleDropThreshold - pumpProgress) / span) : 1f;
 
             shellLift = (isToggleLinkDown || shellHeldOut) ? loaded : 0f;
         }
@@ -375,7 +375,7 @@ namespace GarlaTro.Shotgun
         protected void BoltEvent_BoltCaught() { InvokeBaseMethod("BoltEvent_BoltCaught"); }
 
         /// <summary>Current handle progress between rear (0) and fore (1).</summary>
-        public float PumpProgress => customProgress;
+        public float PumpProgress => pumpProgress;
 
         /// <summary>True when the slide is at rest in the forward position.</summary>
         public bool IsBoltAtRest => currentState == PumpState.Forward;
