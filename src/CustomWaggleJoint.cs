@@ -85,18 +85,18 @@ public class CustomWaggleJoint : MonoBehaviour
 		newParticlePos = lastPos + newParticleVel * deltaTime;
 
 		Vector3 rotationAxisGlobal = thisTransform.TransformDirection(rotationAxis.normalized);
-		Vector3 EffectiveWaggleDir = this.EffectiveWaggleDir();
+		Vector3 waggleDir = EffectiveWaggleDir();
 		Vector3 hingePivot = thisTransform.position;
 		
 		if (useSpring)
 		{
 			// The frame's step toward rest is scaled so that about springApproachRate of the gap
 			// closes per second. With 0.95 and deltaTime 0.01, the step is about 3%.
-			newParticlePos = Vector3.Lerp(newParticlePos, hingePivot + EffectiveWaggleDir * distanceLimit, 1f - Mathf.Pow(1f - springApproachRate, deltaTime));
+			newParticlePos = Vector3.Lerp(newParticlePos, hingePivot + waggleDir * distanceLimit, 1f - Mathf.Pow(1f - springApproachRate, deltaTime));
 		}
 		
         GetEffectiveAngleLimits(out float effectiveAngleMin, out float effectiveAngleMax);
-        particlePos = ProjectOnHinge(newParticlePos, hingePivot, rotationAxisGlobal, EffectiveWaggleDir, distanceLimit, effectiveAngleMin, effectiveAngleMax);
+        particlePos = ProjectOnHinge(newParticlePos, hingePivot, rotationAxisGlobal, waggleDir, distanceLimit, effectiveAngleMin, effectiveAngleMax);
 		// Velocity comes from the constrained move, so motion blocked by the radius or the angle
 		// limits is discarded instead of building up.
 		particleVel = deltaTime > 0f ? (particlePos - lastPos) / deltaTime : particleVel;
